@@ -150,3 +150,15 @@ public class BrandingConfig
 	/// </summary>
 	public string ExifDescription { get; set; } = "";
 }
+
+/// <summary>
+/// 水印在照片上的位置
+/// </summary>
+public enum WatermarkPosition
+{
+	BottomRight,
+	BottomLeft,
+	TopRight,
+	TopLeft,
+	Center,
+}

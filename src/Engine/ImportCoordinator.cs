@@ -226,6 +226,10 @@ public class ImportCoordinator : IDisposable
             return true;
         }
 
+        // With prompting off, an unknown device is neither asked about nor imported. It stays
+        // unhandled, so Settings lists it as connected and it can be registered there.
+        if (!_config.PromptOnUnknown) return false;
+
         // With no subscriber, the result is Dismissed, so an unknown device is ignored for the
         // session instead of imported.
         var resolution = ResolveUnknownDevice?.Invoke(device) ?? UnknownDeviceResolution.Dismissed;
@@ -300,6 +304,7 @@ public class ImportCoordinator : IDisposable
         }
         finally
         {
+            _importing = false;
             (device.Photos as IDisposable)?.Dispose();
         }
     }
