@@ -11,7 +11,8 @@ public static class FolderRetentionPolicy
 {
     /// <summary>
     /// Sends every import folder older than days to the Recycle Bin. Age runs from the newest last
-    /// access inside the folder when useAccessTime is set, otherwise from the date in its name.
+    /// access of a photo in the folder when useAccessTime is set, otherwise from the date in its
+    /// name.
     /// Returns the folders recycled and the bytes they held.
     /// </summary>
     public static (int deleted, long freed) Sweep(string root, int days, bool useAccessTime, Action<string, string> log)
@@ -27,13 +28,13 @@ public static class FolderRetentionPolicy
             if (!DateTime.TryParseExact(name, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var imported)
                 || imported == today)
                 continue;
-            var entries = Directory.GetFileSystemEntries(dir, "*", System.IO.SearchOption.AllDirectories);
-            var lastUsed = useAccessTime
-                ? entries.Select(File.GetLastAccessTime).Append(Directory.GetLastAccessTime(dir)).Max()
-                : imported;
+            // Only the photos' access times count: listing the folder, as every sweep does, touches
+            // the folder's own.
+            var files = Directory.GetFiles(dir, "*", System.IO.SearchOption.AllDirectories);
+            var lastUsed = useAccessTime && files.Length > 0 ? files.Max(File.GetLastAccessTime) : imported;
             if (lastUsed >= cutoff) continue;
 
-            long size = entries.Where(File.Exists).Sum(f => new FileInfo(f).Length);
+            long size = files.Sum(f => new FileInfo(f).Length);
             try
             {
                 FileSystem.DeleteDirectory(dir, UIOption.OnlyErrorDialogs, RecycleOption.SendToRecycleBin);
