@@ -12,14 +12,13 @@ public static class FolderRetentionPolicy
     /// <summary>
     /// Sends every import folder older than days to the Recycle Bin. Age runs from the newest last
     /// access of a photo in the folder when useAccessTime is set, otherwise from the date in its
-    /// name.
-    /// Returns the folders recycled and the bytes they held.
+    /// name. Returns the folders recycled and the bytes they held.
     /// </summary>
     public static (int deleted, long freed) Sweep(string root, int days, bool useAccessTime, Action<string, string> log)
     {
+        if (!Directory.Exists(root)) return (0, 0);
         int deleted = 0;
         long freed = 0;
-        if (!Directory.Exists(root)) return (0, 0);
         var today = DateTime.Today;
         var cutoff = today.AddDays(-days);
         foreach (var dir in Directory.GetDirectories(root))
