@@ -31,8 +31,8 @@ public class BrandingTests
     {
         using var crop = photo.Clone();
         crop.Crop(new MagickGeometry(60, 40), corner);
-        return crop.Statistics().GetChannel(PixelChannel.Red)!.StandardDeviation
-             + Math.Abs(crop.Statistics().GetChannel(PixelChannel.Red)!.Mean - 128);
+        var red = crop.Statistics().GetChannel(PixelChannel.Red)!;
+        return red.StandardDeviation + Math.Abs(red.Mean - 128);
     }
 
     [Fact]

@@ -9,7 +9,7 @@ public class ImportTests
 {
     /// <summary>
     /// The coordinator, importer and sources joined as MainForm joins them (the phone source
-    /// finds nothing here), with every finished import collected.
+    /// finds nothing here), with every finished import collected and every error and log line kept.
     /// </summary>
     private static (ImportCoordinator, List<(int moved, int converted)>, List<string>) Coordinator(
         AppConfig config, Func<DeviceIdentity, UnknownDeviceResolution> resolve)
@@ -19,24 +19,24 @@ public class ImportTests
         var coordinator = new ImportCoordinator(importer, registry, config,
             new List<IDeviceSource> { new SDCardMonitor(), new MtpDeviceSource(() => false) });
         var done = new List<(int, int)>();
-        var errors = new List<string>();
+        var log = new List<string>();
         coordinator.ImportDone += (moved, converted, _, _) => { lock (done) done.Add((moved, converted)); };
-        coordinator.ImportError += errors.Add;
-        coordinator.LogMessage += (m, _) => errors.Add(m);
+        coordinator.ImportError += log.Add;
+        coordinator.LogMessage += (m, _) => log.Add(m);
         coordinator.ResolveUnknownDevice += resolve;
-        return (coordinator, done, errors);
+        return (coordinator, done, log);
     }
 
     [Fact]
     public void A_registered_card_is_moved_into_todays_folder_and_a_second_card_imports_too()
     {
         var config = TestFiles.Config();
-        var (coordinator, done, errors) = Coordinator(config, _ => UnknownDeviceResolution.RegisterAndImport);
+        var (coordinator, done, log) = Coordinator(config, _ => UnknownDeviceResolution.RegisterAndImport);
         var dcim = TestFiles.InsertCard('E', "job_a.jpg", "job_b.JPG", "job_c.heic");
         using (coordinator)
         {
             coordinator.Start();
-            Assert.True(TestFiles.WaitFor(() => done.Count == 1), string.Join("; ", errors));
+            Assert.True(TestFiles.WaitFor(() => done.Count == 1), string.Join("; ", log));
             Assert.Equal((3, 1), done[0]);
             Assert.Empty(Directory.GetFiles(dcim));
             foreach (var name in new[] { "job_a.jpg", "job_b.jpg", "job_c.jpg" })
@@ -45,7 +45,7 @@ public class ImportTests
 
             // A label tells the second card apart; two cards without label or serial share one weak id.
             File.WriteAllText(Path.Combine(TestFiles.InsertCard('G', "job_d.jpg"), "..", "..", ".volume"), "SECOND\n");
-            Assert.True(TestFiles.WaitFor(() => done.Count == 2), string.Join("; ", errors));
+            Assert.True(TestFiles.WaitFor(() => done.Count == 2), string.Join("; ", log));
             Assert.True(File.Exists(Path.Combine(TestFiles.Today, "job_d.jpg")));
         }
         TestFiles.RemoveCard('E');
