@@ -122,7 +122,7 @@ namespace AutoIngest.Engine
                     Id = id,
                     DisplayName = name,
                     Kind = kind,
-                    Photos = new MtpPhotoProvider(folder, name, _shouldDeleteFromPhone)
+                    Photos = new MtpPhotoProvider(path, name, _shouldDeleteFromPhone)
                 };
             }
             catch (Exception)
@@ -205,7 +205,7 @@ namespace AutoIngest.Engine
 
         private sealed class MtpPhotoProvider : IPhotoProvider, IDisposable
         {
-            private readonly object _deviceFolder;
+            private readonly string _devicePath;
             private readonly string _deviceName;
             private readonly string _tempDir;
 
@@ -213,9 +213,12 @@ namespace AutoIngest.Engine
             private int _stagedCounter;
             private readonly Dictionary<string, string> _stagedToSource = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
-            public MtpPhotoProvider(dynamic deviceFolder, string deviceName, Func<bool> shouldDeleteFromPhone)
+            public MtpPhotoProvider(string devicePath, string deviceName, Func<bool> shouldDeleteFromPhone)
             {
-                _deviceFolder = deviceFolder;
+                // The shell path, not the folder object: a shell object works only in the apartment
+                // that made it, and the enumeration thread that found the device has ended by the
+                // time the photos are staged.
+                _devicePath = devicePath;
                 _deviceName = deviceName;
                 _shouldDeleteFromPhone = shouldDeleteFromPhone;
                 // Each provider gets its own GUID-named folder under the temp path, so concurrent
@@ -235,17 +238,20 @@ namespace AutoIngest.Engine
                 { IsBackground = true };
                 thread.SetApartmentState(ApartmentState.STA);
                 thread.Start();
-                // If staging runs past two minutes, the list returned is whatever the worker has
-                // assigned so far. Before the worker finishes, that is the initial empty list, and
-                // the worker keeps copying in the background.
-                thread.Join(TimeSpan.FromMinutes(2));
+                // Waits for the worker however long staging takes: each file's wait is bounded in
+                // StageFile, and the importer must not read the list or the map while it still grows.
+                thread.Join();
                 return staged;
             }
 
             private List<string> EnumerateAndStageOnSta()
             {
                 var staged = new List<string>();
-                dynamic root = _deviceFolder;
+                Type shellType = Type.GetTypeFromProgID("Shell.Application");
+                if (shellType == null) return staged;
+                dynamic shell = Activator.CreateInstance(shellType);
+                dynamic root = shell.Namespace(_devicePath);
+                if (root == null) return staged;
 
                 // The staging folder must exist before StageFile resolves it as a shell namespace.
                 // Otherwise every copy would fail.
@@ -376,12 +382,13 @@ namespace AutoIngest.Engine
 
                         string expectedOutput = Path.Combine(_tempDir, originalName);
                         // CopyHere returns before the copy is finished, so the file is polled for
-                        // up to 60 × 100 ms = 6 seconds. If the file has not appeared by then, the
-                        // item is reported as not staged and is never added to the source map.
-                        for (int i = 0; i < STAGE_POLL_ATTEMPTS && !File.Exists(expectedOutput); i++)
+                        // up to 60 × 100 ms = 6 seconds until it is written (see IsWritten). If it
+                        // is not by then, the item is reported as not staged and is never added to
+                        // the source map.
+                        for (int i = 0; i < STAGE_POLL_ATTEMPTS && !IsWritten(expectedOutput); i++)
                             Thread.Sleep(STAGE_POLL_DELAY_MS);
 
-                        if (!File.Exists(expectedOutput)) return "";
+                        if (!IsWritten(expectedOutput)) return "";
 
                         // The copy lands under its original name, so it is renamed to the
                         // counter-prefixed name. The next file with the same name then does not
@@ -511,6 +518,17 @@ namespace AutoIngest.Engine
                 }
                 catch (UnauthorizedAccessException) { }
                 catch (IOException) { }
+            }
+
+            /// <summary>
+            /// The copy engine creates the file before it has written it. The copy is whole once
+            /// nothing else holds the file open, so it can be opened without sharing.
+            /// </summary>
+            private static bool IsWritten(string path)
+            {
+                try { using (new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None)) return true; }
+                catch (IOException) { return false; }
+                catch (UnauthorizedAccessException) { return false; }
             }
 
             private static string SafeStringDyn(Func<string> f) { try { return f(); } catch { return null; } }
