@@ -57,6 +57,30 @@ public class AppTests
     }
 
     [Fact]
+    public void Settings_opens_from_the_tray_before_monitoring_starts_with_each_header_above_its_list()
+    {
+        using var main = new MainForm();
+        var menu = (ContextMenuStrip)typeof(MainForm)
+            .GetField("trayMenu", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(main)!;
+        var order = new List<string>();
+        using var timer = new System.Windows.Forms.Timer { Interval = 200 };
+        timer.Tick += (_, _) =>
+        {
+            var settings = Application.OpenForms.OfType<SettingsForm>().FirstOrDefault();
+            if (settings == null) return;
+            timer.Stop();
+            order.AddRange(settings.Controls.Cast<Control>().Where(c => c is Label || c is Button)
+                .OrderBy(c => c.Top).Select(c => c.Text));
+            settings.Close();
+        };
+        timer.Start();
+        menu.Items.Cast<ToolStripItem>().Single(i => i.Text == "Settings…").PerformClick();
+
+        Assert.Equal(new[] { "Registered devices (import automatically)", "Remove selected",
+                             "Connected but not registered", "Register selected" }, order);
+    }
+
+    [Fact]
     public void Start_with_Windows_installs_a_copy_registers_it_and_unregisters_it()
     {
         Assert.False(AutostartManager.IsEnabled);

@@ -510,11 +510,12 @@ public class MainForm : Form
     {
         _hideTimer?.Stop();
         // The lambdas are read each time the dialog needs them, so it sees the coordinator's
-        // current state.
-        using var form = new SettingsForm(_registry, _config,
-                                          () => _coordinator.GetCurrentlyConnected(),
+        // current state. Settings can open before Shown has run StartMonitor (while the welcome
+        // dialog is up): the registry then wraps the same _config, and the connected list is empty.
+        using var form = new SettingsForm(_registry ??= new DeviceRegistry(_config), _config,
+                                          () => _coordinator?.GetCurrentlyConnected() ?? new List<DeviceIdentity>(),
                                           () => _coordinator?.IsAccessTimeTrackingEnabled ?? false,
-                                          () => _coordinator.RunRetentionSweepNow());
+                                          () => (_coordinator ?? throw new InvalidOperationException("monitoring has not started yet.")).RunRetentionSweepNow());
         form.ShowDialog(this);
     }
 

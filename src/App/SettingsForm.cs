@@ -143,10 +143,8 @@ public class SettingsForm : Form
         _connectedList.Columns.Add("Kind", 80);
         _connectedList.Columns.Add("Id", 240);
         Controls.Add(_connectedList);
+        // The header was brought to front before the list, so it already docks right above it.
         _connectedList.BringToFront();
-        // Pushes this header above the connected list; it was brought to front first, so the list
-        // would otherwise sit on top.
-        connLabel.SendToBack();
 
         _registerBtn = new Button { Text = "Register selected", Dock = DockStyle.Top, Height = 28, FlatStyle = FlatStyle.Flat, BackColor = Theme.BG2, ForeColor = Theme.TEXT, Enabled = false };
         _registerBtn.Click += (_, _) => RegisterSelected();
