@@ -90,8 +90,8 @@ public static class ConfigManager
 				File.Move(tmp, CONFIG_PATH);
 			}
 		}
-		catch (UnauthorizedAccessException) { }
-		catch (IOException) { }
+		catch (UnauthorizedAccessException ex) { FileLogger.LogException("Settings not saved", ex); }
+		catch (IOException ex) { FileLogger.LogException("Settings not saved", ex); }
 		finally
 		{
 			// 清理残留的 tmp，避免累积
