@@ -31,9 +31,9 @@ public class ImportCoordinator : IDisposable
     // responsible for marshalling to its own thread if needed.
     public event Func<DeviceIdentity, UnknownDeviceResolution>? ResolveUnknownDevice;
 
-    public event Action<string, string>? DriveFound;      // model, checksum
-    public event Action<int, int, string>? ImportProgress;// done, total, device
-    public event Action<int, int, string, string>? ImportDone; // copied, skipped, device, folder
+    public event Action<string, string>? DriveFound;      // device id, display name
+    public event Action<int, int, string>? ImportProgress;// current, total, file name
+    public event Action<int, int, string, string>? ImportDone; // moved, converted, size, folder
     public event Action<string>? ImportError;
     public event Action<string, string>? LogMessage;       // message, color
 
@@ -292,10 +292,9 @@ public class ImportCoordinator : IDisposable
         try
         {
             var result = _importer.Import(device);
-            // ImportDone is raised only when the third tuple item is greater than zero. Its
-            // arguments are items 1, 2, 4 and 5.
-            if (result.Item3 > 0)
-                ImportDone?.Invoke(result.Item1, result.Item2, result.Item4, result.Item5);
+            // ImportDone is raised only when the device had photos.
+            if (result.found > 0)
+                ImportDone?.Invoke(result.moved, result.converted, result.size, result.destination);
         }
         catch (Exception ex)
         {

@@ -80,7 +80,7 @@ namespace AutoIngest.Engine
             }
             finally
             {
-                try { if (shell != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(shell); } catch { }
+                try { if (shell != null) Marshal.ReleaseComObject(shell); } catch { }
             }
             return results;
         }
@@ -113,7 +113,7 @@ namespace AutoIngest.Engine
                 // top-level items. This id is marked WEAK because it shifts whenever that total
                 // changes.
                 string id = string.IsNullOrEmpty(properSerial)
-                    ? $"WEAK:MTP:{name.ToUpperInvariant()}:{TryGetFreeSpace(folder)}"
+                    ? $"WEAK:MTP:{name.ToUpperInvariant()}:{TryGetTopLevelSize(folder)}"
                     : $"MTP:{properSerial}:{name.ToUpperInvariant()}";
                 string kind = string.IsNullOrEmpty(properSerial) ? "Phone-weak" : "Phone";
 
@@ -158,7 +158,7 @@ namespace AutoIngest.Engine
             // Fall back to the folder's own shell path when no property yields an identifier.
             try
             {
-                dynamic self = SafeString(() => (string)deviceFolder.Self.Path);
+                string self = SafeString(() => (string)deviceFolder.Self.Path);
                 // A drive-letter path is not accepted as an identifier. Paths of two characters or
                 // fewer are also rejected.
                 if (!string.IsNullOrEmpty(self) && self.Length > 2 && self[1] != ':')
@@ -178,10 +178,10 @@ namespace AutoIngest.Engine
         }
 
         /// <summary>
-        /// The value returned is the total of child sizes, not free space. Any child whose size
-        /// cannot be read counts as 0, and any failure gives 0.
+        /// The total of the top-level items' sizes. Any child whose size cannot be read counts as 0,
+        /// and any failure gives 0.
         /// </summary>
-        private static long TryGetFreeSpace(dynamic deviceFolder)
+        private static long TryGetTopLevelSize(dynamic deviceFolder)
         {
             try
             {
@@ -263,8 +263,7 @@ namespace AutoIngest.Engine
                     string name = SafeStringDyn(() => (string)sub.Name);
                     if (string.IsNullOrEmpty(name)) continue;
 
-                    bool isPreferred = System.Linq.Enumerable.Any(
-                        preferredStorage,
+                    bool isPreferred = preferredStorage.Any(
                         c => string.Equals(c, name, StringComparison.OrdinalIgnoreCase));
 
                     // Top-level folders with a known name are always searched. Any other folder is
@@ -274,14 +273,14 @@ namespace AutoIngest.Engine
 
                     foreach (dynamic shellPath in EnumerateImageFiles(sub, depth: 0))
                     {
-                        string staged_ = StageFile(shellPath);
-                        if (staged_.Length > 0)
+                        string stagedPath = StageFile(shellPath);
+                        if (stagedPath.Length > 0)
                         {
                             // The map is keyed by staged path, without regard to case. It is the
                             // only link from a staged copy back to the phone object. RemoveSource
                             // can delete from the phone only for paths recorded here.
-                            _stagedToSource[staged_] = (string)shellPath;
-                            staged.Add(staged_);
+                            _stagedToSource[stagedPath] = (string)shellPath;
+                            staged.Add(stagedPath);
                         }
                     }
                 }
@@ -297,7 +296,7 @@ namespace AutoIngest.Engine
                         if (!SafeBoolDyn(() => (bool)item.IsFolder))
                         {
                             string name = SafeStringDyn(() => item.Name);
-                            if (!string.IsNullOrEmpty(name) && DeviceImporter.IsImageFile(System.IO.Path.GetExtension(name)))
+                            if (!string.IsNullOrEmpty(name) && DeviceImporter.IsImageFile(Path.GetExtension(name)))
                                 return true;
                         }
                     }
