@@ -42,8 +42,7 @@ public class MainForm : Form
 
         _converter = new ImageConverter();
         _firstLaunch = !ConfigManager.ConfigExists;
-        var existing = ConfigManager.LoadConfig();
-        _config = existing;
+        _config = ConfigManager.LoadConfig();
 
         _hideTimer = new System.Windows.Forms.Timer { Interval = HIDE_DELAY_MS };
         _hideTimer.Tick += (_, _) =>
@@ -261,8 +260,7 @@ public class MainForm : Form
         {
             // Coordinator colours arrive as hex strings. Unparseable ones are logged in the normal
             // text colour.
-            var parsed = ParseHexColor(color);
-            Log(msg, parsed.HasValue ? parsed.Value : CLR_TEXT);
+            Log(msg, ParseHexColor(color) ?? CLR_TEXT);
         };
     }
 

@@ -238,7 +238,7 @@ public class SettingsForm : Form
         };
         // Combo item order must match RETENTION_PRESETS, because selection indexes map straight
         // back into the array.
-        foreach (var (label2, _) in RETENTION_PRESETS) _retentionCombo.Items.Add(label2);
+        foreach (var (presetLabel, _) in RETENTION_PRESETS) _retentionCombo.Items.Add(presetLabel);
         var idx = Array.FindIndex(RETENTION_PRESETS, p => p.Days == _config.RetentionDays);
         // Setting SelectedIndex here happens before the change handler is attached, so loading the
         // form does not save the config.
@@ -359,7 +359,7 @@ public class SettingsForm : Form
             var (deleted, freed) = _runSweepNow();
             MessageBox.Show(this,
                 deleted > 0
-                    ? $"Sweep complete.\n\nRecycled {deleted} folder(s), reclaimed {AutoIngest.Engine.FileSize.Format(freed)}.\nThey're in the Recycle Bin if you need them back."
+                    ? $"Sweep complete.\n\nRecycled {deleted} folder(s), reclaimed {FileSize.Format(freed)}.\nThey're in the Recycle Bin if you need them back."
                     : "Sweep complete. Nothing was eligible for deletion.",
                 "Sweep result", MessageBoxButtons.OK, MessageBoxIcon.Information);
         }

@@ -12,7 +12,7 @@ namespace AutoIngest.Core;
 public static class FileLogger
 {
 	private static readonly string LogDir =
-		Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData), "AutoIngest");
+		Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "AutoIngest");
 
 	private const long MaxBytes = 1024 * 1024; // 1 MB
 
